@@ -55,7 +55,7 @@ int32_t NtQuerySystemInformation(int32_t infoClass, void *info, int32_t length, 
 {
     uint64_t times[MAX_CPUS][7]; /* user nice system idle iowait irq softirq */
     uint64_t counts[MAX_CPUS] = {0}, ctxt = 0, scale = 10000000u / (uint64_t)sysconf(_SC_CLK_TCK);
-    int size = infoClass == 8 ? 48 : 24, cpus = 0, i;
+    int size = infoClass == 8 ? 48 : 24, cpus = 0, rows, i;
     unsigned char *out = info;
     char line[4096];
     FILE *f;
@@ -75,15 +75,15 @@ int32_t NtQuerySystemInformation(int32_t infoClass, void *info, int32_t length, 
     }
     fclose(f);
     if (!sum_columns(infoClass == 8 ? "/proc/interrupts" : "/proc/softirqs", counts, cpus)) return (int32_t)0xC0000001;
-    if (cpus > length / size) cpus = length / size;
-    memset(out, 0, (size_t)cpus * size);
-    for (i = 0; i < cpus; i++)
+    rows = cpus < length / size ? cpus : length / size;
+    memset(out, 0, (size_t)rows * size);
+    for (i = 0; i < rows; i++)
     {
         unsigned char *r = out + i * size;
         uint64_t *t = times[i];
         if (infoClass == 8)
         {
-            uint64_t idle = (t[3] + t[4]) * scale, kernel = (t[2] + t[5] + t[6] + t[3] + t[4]) * scale;
+            uint64_t idle = (t[3] + t[4]) * scale, kernel = idle + (t[2] + t[5] + t[6]) * scale;
             uint64_t user = (t[0] + t[1]) * scale, dpc = t[6] * scale, irq = t[5] * scale;
             uint32_t interrupts = (uint32_t)counts[i];
             memcpy(r + 0, &idle, 8);
@@ -100,6 +100,6 @@ int32_t NtQuerySystemInformation(int32_t infoClass, void *info, int32_t length, 
             memcpy(r + 4, &dpcs, 4);
         }
     }
-    *returnLength = cpus * size;
+    *returnLength = rows * size;
     return 0;
 }
