@@ -180,7 +180,7 @@ namespace ZeroHook.DpcBench
                                 // An event claiming to be shorter than its header, or to run past
                                 // the used length, ends this buffer.
                                 if (mlen < hlen || off + mlen > used) break;
-                                byte klass = hdrBuf[off + 6], ktype = hdrBuf[off + 7];
+                                byte eventType = hdrBuf[off + 6], group = hdrBuf[off + 7];
                                 // The timestamp is at offset 8 in 16-byte headers and at 16 in the
                                 // longer ones.
                                 int gidOff = (hlen == 16) ? 8 : 16;
@@ -189,14 +189,14 @@ namespace ZeroHook.DpcBench
                                 // For both event kinds, the header timestamp is taken as the end
                                 // time, and the first two 64-bit payload values as start time and
                                 // routine address.
-                                if (ktype == 15)
+                                if (group == 15)
                                 {
-                                    if ((klass == 68 || klass == 69 || klass == 66) && dataLen >= 16)
+                                    if ((eventType == 68 || eventType == 69 || eventType == 66) && dataLen >= 16)
                                         evs.Add(new DpcEvent { Kind = 0, Cpu = cpu, EndTs = ts, StartTs = U64(hdrBuf, dataOff), Routine = U64(hdrBuf, dataOff + 8) });
-                                    else if ((klass == 67 || klass == 50) && dataLen >= 16)
+                                    else if ((eventType == 67 || eventType == 50) && dataLen >= 16)
                                         evs.Add(new DpcEvent { Kind = 1, Cpu = cpu, EndTs = ts, StartTs = U64(hdrBuf, dataOff), Routine = U64(hdrBuf, dataOff + 8) });
                                 }
-                                else if (ktype == 20 && (klass == 2 || klass == 3 || klass == 4 || klass == 10) || (ktype == 3 && klass == 10))
+                                else if (group == 20 && (eventType == 2 || eventType == 3 || eventType == 4 || eventType == 10) || (group == 3 && eventType == 10))
                                 {
                                     // 58 bytes covers the fixed fields read here plus at least one
                                     // UTF-16 character of the path, which starts at payload offset
@@ -222,7 +222,7 @@ namespace ZeroHook.DpcBench
                                         }
                                     }
                                 }
-                                else if (ktype == 0 && klass == 0 && dataLen >= 264 && wsc == 0)
+                                else if (group == 0 && eventType == 0 && dataLen >= 264 && wsc == 0)
                                 {
                                     // Only the first such event sets the frequency; the wsc == 0
                                     // test skips later ones.

@@ -36,16 +36,16 @@ namespace ZeroHook.Tests
         }
 
         // Header types 16/17 have a 16-byte header with the timestamp at +8, types 1/2 a 32-byte one
-        // with it at +16; the size is at +4, the class at +6 and the type at +7.
-        public static byte[] Event(byte htype, byte klass, byte ktype, ulong ts, byte[] payload)
+        // with it at +16; the size is at +4, the event type at +6 and the group at +7.
+        public static byte[] Event(byte htype, byte eventType, byte group, ulong ts, byte[] payload)
         {
             int hlen = htype >= 16 ? 16 : 32, size = hlen + payload.Length;
             byte[] e = new byte[(size + 7) & ~7];
             e[2] = htype;
             e[3] = 0xC0;
             BitConverter.GetBytes((ushort)size).CopyTo(e, 4);
-            e[6] = klass;
-            e[7] = ktype;
+            e[6] = eventType;
+            e[7] = group;
             BitConverter.GetBytes(ts).CopyTo(e, hlen == 16 ? 8 : 16);
             payload.CopyTo(e, hlen);
             return e;
