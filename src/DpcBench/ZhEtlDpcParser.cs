@@ -134,7 +134,7 @@ namespace ZeroHook.DpcBench
                 // Keyed by base address, so a later load at the same base replaces the earlier
                 // name and size.
                 Dictionary<ulong, Img> imgMap = new Dictionary<ulong, Img>();
-                ulong wsc = 0;
+                ulong tsFreq = 0;
 
                 // One buffer is reused for every trace buffer and grown when one is larger.
                 byte[] hdrBuf = new byte[1 << 20];
@@ -183,8 +183,8 @@ namespace ZeroHook.DpcBench
                                 byte eventType = hdrBuf[off + 6], group = hdrBuf[off + 7];
                                 // The timestamp is at offset 8 in 16-byte headers and at 16 in the
                                 // longer ones.
-                                int gidOff = (hlen == 16) ? 8 : 16;
-                                ulong ts = U64(hdrBuf, off + gidOff);
+                                int tsOff = (hlen == 16) ? 8 : 16;
+                                ulong ts = U64(hdrBuf, off + tsOff);
                                 int dataOff = off + hlen, dataLen = mlen - hlen;
                                 // For both event kinds, the header timestamp is taken as the end
                                 // time, and the first two 64-bit payload values as start time and
@@ -222,11 +222,11 @@ namespace ZeroHook.DpcBench
                                         }
                                     }
                                 }
-                                else if (group == 0 && eventType == 0 && dataLen >= 264 && wsc == 0)
+                                else if (group == 0 && eventType == 0 && dataLen >= 264 && tsFreq == 0)
                                 {
-                                    // Only the first such event sets the frequency; the wsc == 0
+                                    // Only the first such event sets the frequency; the tsFreq == 0
                                     // test skips later ones.
-                                    wsc = U64(hdrBuf, dataOff + 256); // timestamp frequency from the log header event
+                                    tsFreq = U64(hdrBuf, dataOff + 256); // timestamp frequency from the log header event
                                 }
                             }
                             else
@@ -249,9 +249,8 @@ namespace ZeroHook.DpcBench
                 // The image and event counts are reported even on this failure.
                 if (evs.Count == 0) { res.Error = "No DPC/ISR events found in trace (the trace may be compressed or empty)."; return res; }
 
-                ulong wallClockSample = 10000000ul;
                 // A frequency that is missing or outside 1 MHz to 10 GHz is replaced with 10 MHz.
-                if (wsc < 1000000ul || wsc > 10000000000ul) wsc = wallClockSample;
+                if (tsFreq < 1000000ul || tsFreq > 10000000000ul) tsFreq = 10000000ul;
 
                 Img[] arr = new Img[imgMap.Count];
                 imgMap.Values.CopyTo(arr, 0);
@@ -268,14 +267,14 @@ namespace ZeroHook.DpcBench
                     DpcEvent e = evs[i];
                     if (e.EndTs == 0) continue;
                     // Drops events whose end timestamp is zero or below the start, or that last
-                    // more than wsc ticks (one second); the main loop drops the same events.
-                    if (e.EndTs < e.StartTs || e.EndTs - e.StartTs > wsc) continue;
+                    // more than tsFreq ticks (one second); the main loop drops the same events.
+                    if (e.EndTs < e.StartTs || e.EndTs - e.StartTs > tsFreq) continue;
                     if (e.EndTs < firstTs) firstTs = e.EndTs;
                     if (e.EndTs > lastTs) lastTs = e.EndTs;
                 }
                 // Example: first and last end times 30,000,000 ticks apart at 10 MHz give 3 s. If
                 // no event survives, the span falls back to 1 s so rates stay finite.
-                double spanS = (lastTs > firstTs) ? (lastTs - firstTs) / (double)wsc : 1.0;
+                double spanS = (lastTs > firstTs) ? (lastTs - firstTs) / (double)tsFreq : 1.0;
                 if (spanS <= 0) spanS = 1;
                 res.SpanSeconds = spanS;
 
@@ -295,11 +294,11 @@ namespace ZeroHook.DpcBench
                 {
                     DpcEvent e = evs[i];
                     if (e.EndTs == 0) continue;
-                    if (e.EndTs < e.StartTs || e.EndTs - e.StartTs > wsc) continue;
+                    if (e.EndTs < e.StartTs || e.EndTs - e.StartTs > tsFreq) continue;
                     // At 10 MHz, a difference of 2,500 ticks is 250 µs.
-                    double durUs = (e.EndTs - e.StartTs) * 1000000.0 / wsc;
+                    double durUs = (e.EndTs - e.StartTs) * 1000000.0 / tsFreq;
                     if (durUs < 0 || durUs > 1000000.0) continue;
-                    double atSec = e.StartTs >= firstTs ? (e.StartTs - firstTs) / (double)wsc : 0;
+                    double atSec = e.StartTs >= firstTs ? (e.StartTs - firstTs) / (double)tsFreq : 0;
                     // Events starting in the first 0.25 s after the earliest end time are left
                     // out. An event that started before that time gets atSec 0 and is dropped too.
                     if (atSec < 0.25) continue;
