@@ -137,54 +137,54 @@ namespace ZeroHook.DpcBench
                 ulong tsFreq = 0;
 
                 // One buffer is reused for every trace buffer and grown when one is larger.
-                byte[] hdrBuf = new byte[1 << 20];
+                byte[] traceBuf = new byte[1 << 20];
                 using (FileStream fs = new FileStream(etlPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
                 {
                     long fileLen = fs.Length, pos = 0;
                     while (pos + 72 <= fileLen)
                     {
-                        if (!ReadExact(fs, hdrBuf, 0, 72)) break;
-                        uint bufSize = U32(hdrBuf, 0);
+                        if (!ReadExact(fs, traceBuf, 0, 72)) break;
+                        uint bufSize = U32(traceBuf, 0);
                         // A size below the 72-byte header, one running past the file end or one
                         // above 64 MiB ends parsing; the events found so far are still used.
                         if (bufSize < 72 || pos + bufSize > fileLen || bufSize > (64u << 20)) break;
                         int bs = (int)bufSize;
-                        if (bs > hdrBuf.Length)
+                        if (bs > traceBuf.Length)
                         {
                             byte[] bigger = new byte[bs];
                             // The 72 header bytes already read are kept when the buffer grows.
-                            Buffer.BlockCopy(hdrBuf, 0, bigger, 0, 72);
-                            hdrBuf = bigger;
+                            Buffer.BlockCopy(traceBuf, 0, bigger, 0, 72);
+                            traceBuf = bigger;
                         }
                         int rem = bs - 72;
-                        if (rem > 0 && !ReadExact(fs, hdrBuf, 72, rem)) break;
+                        if (rem > 0 && !ReadExact(fs, traceBuf, 72, rem)) break;
                         // pos advances by the declared size, so the next header read starts at the
                         // next buffer.
                         pos += bs;
 
                         // Every event in this buffer is attributed to the CPU byte stored in its
                         // header.
-                        byte cpu = hdrBuf[40];
+                        byte cpu = traceBuf[40];
                         // Event walking stops at the used length from the header, clamped so it
                         // cannot pass the buffer size.
-                        int used = (int)Math.Min(U32(hdrBuf, 48), bufSize), off = 72;
+                        int used = (int)Math.Min(U32(traceBuf, 48), bufSize), off = 72;
                         while (off + 8 <= used)
                         {
-                            byte htype = hdrBuf[off + 2];
-                            if ((hdrBuf[off + 3] & 0xC0) != 0xC0) break; // trace header flag bits
+                            byte htype = traceBuf[off + 2];
+                            if ((traceBuf[off + 3] & 0xC0) != 0xC0) break; // trace header flag bits
                             int hlen = HeaderLen(htype);
                             int mlen;
                             if (hlen > 0)
                             {
-                                mlen = U16(hdrBuf, off + 4);
+                                mlen = U16(traceBuf, off + 4);
                                 // An event claiming to be shorter than its header, or to run past
                                 // the used length, ends this buffer.
                                 if (mlen < hlen || off + mlen > used) break;
-                                byte eventType = hdrBuf[off + 6], group = hdrBuf[off + 7];
+                                byte eventType = traceBuf[off + 6], group = traceBuf[off + 7];
                                 // The timestamp is at offset 8 in 16-byte headers and at 16 in the
                                 // longer ones.
                                 int tsOff = (hlen == 16) ? 8 : 16;
-                                ulong ts = U64(hdrBuf, off + tsOff);
+                                ulong ts = U64(traceBuf, off + tsOff);
                                 int dataOff = off + hlen, dataLen = mlen - hlen;
                                 // For both event kinds, the header timestamp is taken as the end
                                 // time, and the first two 64-bit payload values as start time and
@@ -192,9 +192,9 @@ namespace ZeroHook.DpcBench
                                 if (group == 15)
                                 {
                                     if ((eventType == 68 || eventType == 69 || eventType == 66) && dataLen >= 16)
-                                        evs.Add(new DpcEvent { Kind = 0, Cpu = cpu, EndTs = ts, StartTs = U64(hdrBuf, dataOff), Routine = U64(hdrBuf, dataOff + 8) });
+                                        evs.Add(new DpcEvent { Kind = 0, Cpu = cpu, EndTs = ts, StartTs = U64(traceBuf, dataOff), Routine = U64(traceBuf, dataOff + 8) });
                                     else if ((eventType == 67 || eventType == 50) && dataLen >= 16)
-                                        evs.Add(new DpcEvent { Kind = 1, Cpu = cpu, EndTs = ts, StartTs = U64(hdrBuf, dataOff), Routine = U64(hdrBuf, dataOff + 8) });
+                                        evs.Add(new DpcEvent { Kind = 1, Cpu = cpu, EndTs = ts, StartTs = U64(traceBuf, dataOff), Routine = U64(traceBuf, dataOff + 8) });
                                 }
                                 else if (group == 20 && (eventType == 2 || eventType == 3 || eventType == 4 || eventType == 10) || (group == 3 && eventType == 10))
                                 {
@@ -203,7 +203,7 @@ namespace ZeroHook.DpcBench
                                     // 56.
                                     if (dataLen >= 58)
                                     {
-                                        ulong imgBase = U64(hdrBuf, dataOff), imgSize = U64(hdrBuf, dataOff + 8);
+                                        ulong imgBase = U64(traceBuf, dataOff), imgSize = U64(traceBuf, dataOff + 8);
                                         // Only images based at or above this address are kept, so
                                         // lower bases are not counted in KernelImages.
                                         if (imgBase >= 0xFFFF800000000000u)
@@ -213,8 +213,8 @@ namespace ZeroHook.DpcBench
                                             // none, then keeps only the part after the last slash
                                             // or backslash.
                                             int strOff = dataOff + 56, n = dataLen - 56, ei = 0;
-                                            while (ei + 1 < n && !(hdrBuf[strOff + ei] == 0 && hdrBuf[strOff + ei + 1] == 0)) ei += 2;
-                                            string full = System.Text.Encoding.Unicode.GetString(hdrBuf, strOff, ei);
+                                            while (ei + 1 < n && !(traceBuf[strOff + ei] == 0 && traceBuf[strOff + ei + 1] == 0)) ei += 2;
+                                            string full = System.Text.Encoding.Unicode.GetString(traceBuf, strOff, ei);
                                             int bsl = full.LastIndexOfAny(new[] { '\\', '/' });
                                             string nm = bsl >= 0 ? full.Substring(bsl + 1) : full;
                                             if (!string.IsNullOrEmpty(nm))
@@ -226,14 +226,14 @@ namespace ZeroHook.DpcBench
                                 {
                                     // Only the first such event sets the frequency; the tsFreq == 0
                                     // test skips later ones.
-                                    tsFreq = U64(hdrBuf, dataOff + 256); // timestamp frequency from the log header event
+                                    tsFreq = U64(traceBuf, dataOff + 256); // timestamp frequency from the log header event
                                 }
                             }
                             else
                             {
                                 // For other header types only the size is read, so the event
                                 // itself is skipped.
-                                mlen = U16(hdrBuf, off);
+                                mlen = U16(traceBuf, off);
                             }
                             // A size under 8 would not move off forward, so it ends the buffer
                             // instead of looping.
