@@ -252,13 +252,13 @@ namespace ZeroHook.DpcBench
                 // A frequency that is missing or outside 1 MHz to 10 GHz is replaced with 10 MHz.
                 if (tsFreq < 1000000ul || tsFreq > 10000000000ul) tsFreq = 10000000ul;
 
-                Img[] arr = new Img[imgMap.Count];
-                imgMap.Values.CopyTo(arr, 0);
+                Img[] imgs = new Img[imgMap.Count];
+                imgMap.Values.CopyTo(imgs, 0);
                 // Sorted by base so each routine can be found with a binary search; imgKeys holds
                 // the bases in the same order.
-                Array.Sort(arr, delegate (Img x, Img y) { return x.Base.CompareTo(y.Base); });
-                ulong[] imgKeys = new ulong[arr.Length];
-                for (int i = 0; i < arr.Length; i++) imgKeys[i] = arr[i].Base;
+                Array.Sort(imgs, delegate (Img x, Img y) { return x.Base.CompareTo(y.Base); });
+                ulong[] imgKeys = new ulong[imgs.Length];
+                for (int i = 0; i < imgs.Length; i++) imgKeys[i] = imgs[i].Base;
 
                 // Span comes from the first/last kept events' own end timestamps.
                 ulong firstTs = ulong.MaxValue, lastTs = 0;
@@ -278,7 +278,7 @@ namespace ZeroHook.DpcBench
                 if (spanS <= 0) spanS = 1;
                 res.SpanSeconds = spanS;
 
-                int nImg = arr.Length;
+                int nImg = imgs.Length;
                 // One slot per sorted image plus a final slot, index nImg, for routines in no
                 // known image, reported as unknown.
                 DriverAccumulator[] accDpc = new DriverAccumulator[nImg + 1];
@@ -314,7 +314,7 @@ namespace ZeroHook.DpcBench
                         // that image's size.
                         int ai = Array.BinarySearch(imgKeys, e.Routine);
                         if (ai < 0) ai = ~ai - 1;
-                        if (ai >= 0 && ai < arr.Length && e.Routine >= arr[ai].Base && e.Routine - arr[ai].Base < arr[ai].Size)
+                        if (ai >= 0 && ai < imgs.Length && e.Routine >= imgs[ai].Base && e.Routine - imgs[ai].Base < imgs[ai].Size)
                             idx = ai;
                         lastRoutine = e.Routine;
                         lastIdx = idx;
@@ -338,14 +338,14 @@ namespace ZeroHook.DpcBench
                     // ignores the spike threshold.
                     if (highest == null || durUs > highest.Us)
                     {
-                        string nm0 = idx < arr.Length ? arr[idx].Name : "unknown";
+                        string nm0 = idx < imgs.Length ? imgs[idx].Name : "unknown";
                         highest = new ZhDpcSpikeRow { Us = durUs, Kind = isIsr ? "ISR" : "DPC", Driver = nm0, Cpu = e.Cpu, AtSec = atSec };
                     }
                     // A spike must reach its kind's limit: 25 µs for an ISR, 100 µs for a DPC.
                     // Until ten are held, worstMin rejects nothing.
                     if (durUs >= lim && (worst.Count < topN || durUs > worstMin))
                     {
-                        string nm = idx < arr.Length ? arr[idx].Name : "unknown";
+                        string nm = idx < imgs.Length ? imgs[idx].Name : "unknown";
                         ZhDpcSpikeRow s = new ZhDpcSpikeRow { Us = durUs, Kind = isIsr ? "ISR" : "DPC", Driver = nm, Cpu = e.Cpu, AtSec = atSec };
                         // Steps back past smaller values to keep the list descending; an equal
                         // duration lands after the earlier ones.
@@ -361,8 +361,8 @@ namespace ZeroHook.DpcBench
 
                 // Several images can share a file name, for example loads at different bases, so
                 // their totals are combined.
-                Dictionary<string, DriverAccumulator> mergedDpc = MergeAccByName(accDpc, arr);
-                Dictionary<string, DriverAccumulator> mergedIsr = MergeAccByName(accIsr, arr);
+                Dictionary<string, DriverAccumulator> mergedDpc = MergeAccByName(accDpc, imgs);
+                Dictionary<string, DriverAccumulator> mergedIsr = MergeAccByName(accIsr, imgs);
 
                 // Each kind keeps up to 25 rows ranked by total time, plus any later rows that
                 // BuildRows keeps.
