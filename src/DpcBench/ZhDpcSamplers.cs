@@ -44,12 +44,11 @@ namespace ZeroHook.DpcBench
 
         public ZhDpcSnap()
         {
-            // 12288 = 256*48 (class 8); 6144 = 256*24 (class 23). Both hold MaxCpus rows
-            // (Diff clamps to min(all three)).
-            cpuBuf = Marshal.AllocHGlobal(12288);
+            // Both buffers hold MaxCpus rows (Diff clamps to min(all three)).
+            cpuBuf = Marshal.AllocHGlobal(MaxCpus * CpuSize);
             // These buffers are freed only through ReleaseBuffers. Take and Diff check for zero
             // pointers, so a disposed snapshot yields Ok false and an empty Diff.
-            irqBuf = Marshal.AllocHGlobal(6144);
+            irqBuf = Marshal.AllocHGlobal(MaxCpus * IrqSize);
         }
 
         public void Take()
@@ -59,8 +58,8 @@ namespace ZeroHook.DpcBench
             Tick = Stopwatch.GetTimestamp();
             // Ok needs both queries to succeed, and the returned lengths decide how many CPU rows
             // Diff reads.
-            Ok = NtQuerySystemInformation(8, cpuBuf, 12288, out cpuLen) == 0 &&
-                 NtQuerySystemInformation(23, irqBuf, 6144, out irqLen) == 0;
+            Ok = NtQuerySystemInformation(8, cpuBuf, MaxCpus * CpuSize, out cpuLen) == 0 &&
+                 NtQuerySystemInformation(23, irqBuf, MaxCpus * IrqSize, out irqLen) == 0;
         }
 
         private void ReleaseBuffers()
