@@ -223,7 +223,7 @@ namespace ZeroHook.DpcBench
 
                 // Gives -12500, a due time 1.25 ms after each call.
                 long dueRel = -(long)Math.Round(RepeatUs * 10.0); // negative = relative, 100ns units
-                long deadline = Stopwatch.GetTimestamp() + (long)seconds * freq;
+                long deadline = Stopwatch.GetTimestamp() + seconds * freq;
                 int n = 0;
                 for (; n < max && !cancelFlag; n++)
                 {

@@ -75,7 +75,7 @@ namespace ZeroHook.DpcBench
         /// </summary>
         private static ushort U16(byte[] d, int o) { return (ushort)(d[o] | (d[o + 1] << 8)); }
         private static uint U32(byte[] d, int o) { return (uint)(d[o] | (d[o + 1] << 8) | (d[o + 2] << 16) | (d[o + 3] << 24)); }
-        private static ulong U64(byte[] d, int o) { return ((ulong)U32(d, o)) | (((ulong)U32(d, o + 4)) << 32); }
+        private static ulong U64(byte[] d, int o) { return U32(d, o) | ((ulong)U32(d, o + 4) << 32); }
 
         /// <summary>
         /// Gives the header length for each known header type byte; 0 means only the event size,
